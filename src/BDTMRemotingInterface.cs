@@ -137,7 +137,7 @@ namespace org.fentetix.cmcf.bdtm
             return getProxy().setNotifyPort(reqID, port);
         }
 
-        public bool setPriority(Guid reqID, org.fentetix.cmcf.bdtm.BITSInterop.BG_JOB_PRIORITY newPriority)
+        public bool setPriority(Guid reqID, BITSInterop.BG_JOB_PRIORITY newPriority)
         {
             return getProxy().setPriority(reqID, newPriority);
         }
