@@ -74,6 +74,8 @@ namespace org.fentetix.cmcf.bdtm
 
 		private Guid myReqID = Guid.Empty;
 		private DateTime myStartTime = DateTime.MinValue;
+        // A live link to one client's callback: it does not go out with the job list.
+        [NonSerialized]
         private BDTMClientCallback myClient = null;
     }
 
