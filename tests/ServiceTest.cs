@@ -72,10 +72,16 @@ namespace org.fentetix.cmcf.bdtm.tests {
 		/// The service's job for URL once it has been handed to BITS.
 		/// </summary>
 		protected BDTMDownloadJob queuedJob(String URL) {
+			return awaitJob(myBDTM, URL, delegate(BDTMDownloadJob job) {
+				return job.BITSJobID != Guid.Empty;
+			});
+		}
+
+		internal static BDTMDownloadJob awaitJob(IBDTMServiceInterface service, String URL, Predicate<BDTMDownloadJob> condition) {
 			BDTMDownloadJob found = null;
 			Assert.True(waitUntil(delegate {
-				foreach (BDTMDownloadJob job in myBDTM.getBDTMJobList()) {
-					if (job.URL == URL && job.BITSJobID != Guid.Empty) {
+				foreach (BDTMDownloadJob job in service.getBDTMJobList()) {
+					if (job.URL == URL && condition(job)) {
 						found = job;
 					}
 				}
@@ -90,7 +96,7 @@ namespace org.fentetix.cmcf.bdtm.tests {
 			return job;
 		}
 
-		protected static BG_JOB_STATE bitsState(Guid bitsJobID) {
+		internal static BG_JOB_STATE bitsState(Guid bitsJobID) {
 			BG_JOB_STATE state;
 			bitsJob(bitsJobID).GetState(out state);
 			return state;
