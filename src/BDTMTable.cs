@@ -101,10 +101,8 @@ namespace org.fentetix.cmcf.bdtm {
 
 		public BDTMDownloadJob findJobByRequestID(Guid reqID) {
 			foreach (BDTMDownloadJob job in myJobs.Values) {
-				foreach (BDTMFileRequest request in job.Requests) {
-					if (request.ReqID == reqID) {
-						return job;
-					}
+				if (findRequest(job, reqID) != null) {
+					return job;
 				}
 			}
 			return null;
@@ -112,14 +110,7 @@ namespace org.fentetix.cmcf.bdtm {
 
 		public BDTMFileRequest findRequest(Guid reqID) {
 			BDTMDownloadJob job = findJobByRequestID(reqID);
-			if (job != null) {
-				foreach (BDTMFileRequest request in job.Requests) {
-					if (request.ReqID == reqID) {
-						return request;
-					}
-				}
-			}
-			return null;
+			return job == null ? null : findRequest(job, reqID);
 		}
 
 		/// <summary>
@@ -128,11 +119,21 @@ namespace org.fentetix.cmcf.bdtm {
 		/// <returns>The request removed, or null when there was none.</returns>
 		public BDTMFileRequest removeRequest(Guid reqID) {
 			BDTMDownloadJob job = findJobByRequestID(reqID);
-			BDTMFileRequest request = findRequest(reqID);
-			if (request != null) {
-				job.Requests.Remove(request);
+			if (job == null) {
+				return null;
 			}
+			BDTMFileRequest request = findRequest(job, reqID);
+			job.Requests.Remove(request);
 			return request;
+		}
+
+		private static BDTMFileRequest findRequest(BDTMDownloadJob job, Guid reqID) {
+			foreach (BDTMFileRequest request in job.Requests) {
+				if (request.ReqID == reqID) {
+					return request;
+				}
+			}
+			return null;
 		}
 	}
 }
