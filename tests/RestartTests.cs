@@ -12,7 +12,6 @@ namespace org.fentetix.cmcf.bdtm.tests {
 	/// </summary>
 	public class RestartTests : IDisposable {
 		private static readonly byte[] CONTENT = Encoding.ASCII.GetBytes("a download across a restart");
-		private static readonly String SERVICE_DIRECTORY = Path.GetDirectoryName(typeof(BDTM).Assembly.Location);
 		private readonly TestServer myServer = new TestServer();
 		private BDTMTable myTable = new BDTMTable();
 		private BDTM myRestarted = null;
@@ -28,7 +27,7 @@ namespace org.fentetix.cmcf.bdtm.tests {
 		public void UnfinishedDownloadGoesOnInANewService() {
 			String url = myServer.add("a.bin", CONTENT);
 			Guid reqID = leftUnfinished(url);
-			myTable.save(Path.Combine(SERVICE_DIRECTORY, "bdtm_table.xml"));
+			myTable.save(Path.Combine(ServiceTest.ServiceDirectory, "bdtm_table.xml"));
 			myServer.Gate.Set();
 
 			myRestarted = new BDTM();
@@ -46,7 +45,7 @@ namespace org.fentetix.cmcf.bdtm.tests {
 			Guid idleBITSJobID = myTable.findJob(idle).BITSJobID;
 			myTable.findJob(idle).LastAccess = DateTime.Now.AddDays(-31);
 			Guid freshRequest = leftUnfinished(myServer.add("fresh.bin", CONTENT));
-			myTable.save(Path.Combine(SERVICE_DIRECTORY, "bdtm_table.xml"));
+			myTable.save(Path.Combine(ServiceTest.ServiceDirectory, "bdtm_table.xml"));
 
 			myRestarted = new BDTM();
 			Assert.True(ServiceTest.waitUntil(delegate {
@@ -66,7 +65,7 @@ namespace org.fentetix.cmcf.bdtm.tests {
 			Guid bitsJobID;
 			IBackgroundCopyJob bitsJob;
 			new BackgroundCopyManager().CreateJob("BDTM Job", BG_JOB_TYPE.BG_JOB_TYPE_DOWNLOAD, out bitsJobID, out bitsJob);
-			String spool = Path.Combine(SERVICE_DIRECTORY, "spool", Guid.NewGuid().ToString());
+			String spool = Path.Combine(ServiceTest.ServiceDirectory, "spool", Guid.NewGuid().ToString());
 			bitsJob.AddFile(url, spool);
 			myTable.addJob(url, bitsJobID, spool, BG_JOB_PRIORITY.BG_JOB_PRIORITY_NORMAL, false);
 			return myTable.addRequest(url);

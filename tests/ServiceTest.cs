@@ -22,16 +22,18 @@ namespace org.fentetix.cmcf.bdtm.tests {
 	/// </summary>
 	public class ServiceTest : IDisposable {
 		protected const String HASH = "AQID";
-		protected static readonly String ServiceDirectory = Path.GetDirectoryName(typeof(BDTM).Assembly.Location);
+		internal static readonly String ServiceDirectory = Path.GetDirectoryName(typeof(BDTM).Assembly.Location);
 
-		protected BDTM myService = new BDTM();
+		protected readonly BDTM myService = new BDTM();
 		protected readonly IBDTMServiceInterface myBDTM = BDTMRemotingInterface.getInterface();
 		protected readonly TestServer myServer = new TestServer();
 		private TcpChannel myChannel;
 		private List<BDTMClientCallback> myCallbacks = new List<BDTMClientCallback>();
 
 		public ServiceTest() {
-			myChannel = publish(myService);
+			int port;
+			myChannel = BDTMService.publish(myService, out port);
+			myService.start();
 		}
 
 		public virtual void Dispose() {
@@ -39,21 +41,10 @@ namespace org.fentetix.cmcf.bdtm.tests {
 				callback.disconnect();
 			}
 			myService.resetBDTM();
-			unpublish(myService, myChannel);
+			myService.stop();
+			RemotingServices.Disconnect(myService);
+			ChannelServices.UnregisterChannel(myChannel);
 			myServer.Dispose();
-		}
-
-		internal static TcpChannel publish(BDTM service) {
-			int port;
-			TcpChannel channel = BDTMService.publish(service, out port);
-			service.start();
-			return channel;
-		}
-
-		internal static void unpublish(BDTM service, TcpChannel channel) {
-			service.stop();
-			RemotingServices.Disconnect(service);
-			ChannelServices.UnregisterChannel(channel);
 		}
 
 		/// <summary>
