@@ -749,7 +749,12 @@ namespace org.fentetix.cmcf.bdtm {
 			if (req != null) {
 				if (req.Client != null) {
 					myLog.Debug("Disconnecting client callback for request " + reqID);
-					req.Client.disconnect();
+					try {
+						req.Client.disconnect();
+					} catch (Exception e) {
+						myLog.Info("Link to client dead on disconnect:  Resetting client callback to null.");
+						myLog.Debug(e);
+					}
 					req.setCallback(null);
 				}
 				return true;

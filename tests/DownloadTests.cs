@@ -67,11 +67,18 @@ namespace org.fentetix.cmcf.bdtm.tests {
 		[Fact]
 		public void DisconnectedClientHearsNothingMore() {
 			Guid reqID = myBDTM.request(myServer.add("a.bin", CONTENT), HASH, BG_JOB_PRIORITY.BG_JOB_PRIORITY_NORMAL);
-			Recorder recorder = follow(reqID);
+			// The client's callback in a domain of its own, reached over TCP as a client program is.
+			AppDomain clientDomain = AppDomain.CreateDomain("client", null, AppDomain.CurrentDomain.SetupInformation);
+			try {
+				ClientProgram client = (ClientProgram)clientDomain.CreateInstanceAndUnwrap(typeof(ClientProgram).Assembly.FullName, typeof(ClientProgram).FullName);
+				Assert.True(myBDTM.setNotifyPort(reqID, client.follow(reqID)));
 
-			Assert.True(myBDTM.disconnect(reqID));
-			Assert.True(myBDTM.cancel(reqID));
-			Assert.DoesNotContain("cancelled", recorder.Events);
+				Assert.True(myBDTM.disconnect(reqID));
+				Assert.True(myBDTM.cancel(reqID));
+				Assert.DoesNotContain("cancelled", client.events());
+			} finally {
+				AppDomain.Unload(clientDomain);
+			}
 		}
 
 		[Fact]

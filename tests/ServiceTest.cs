@@ -149,6 +149,25 @@ namespace org.fentetix.cmcf.bdtm.tests {
 	}
 
 	/// <summary>
+	/// A client program's recorder and callback, made in the AppDomain that this object is made in.
+	/// </summary>
+	public class ClientProgram : MarshalByRefObject {
+		private Recorder myRecorder = new Recorder();
+
+		public int follow(Guid reqID) {
+			BDTMClientCallback callback = new BDTMClientCallback();
+			Assert.True(callback.registerClient(myRecorder, reqID));
+			return callback.Port;
+		}
+
+		public String[] events() {
+			lock (myRecorder.Events) {
+				return myRecorder.Events.ToArray();
+			}
+		}
+	}
+
+	/// <summary>
 	/// Serves files over HTTP on 127.0.0.1, each response held until the gate opens; any other
 	/// path answers 404.
 	/// </summary>
