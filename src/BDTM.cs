@@ -133,7 +133,7 @@ namespace org.fentetix.cmcf.bdtm {
 				BDTMDownloadJob job = myJobTable.findJob(URL);
 				if (job == null) {
 					#region Create destination file name
-					String filename = Path.GetFileName(URL);
+					String filename = Path.GetFileName(URL.Split('?')[0]);
 					// Append the (hash + URL)
 					Convert.FromBase64String(hash);
 					String hashString = FileHasher.hashString(hash + URL); 
@@ -219,10 +219,15 @@ namespace org.fentetix.cmcf.bdtm {
 
 				IBackgroundCopyManager bits = null;
 				IBackgroundCopyJob newJob = null;
+				bool clientsNotified = false;
 
 				myLog.Debug("Queuer:  Found job queued for " + job.URL);
 				try {
 					lock (job) {
+						if (job.Requests.Count == 0) {
+							myLog.Debug("Queuer:  Job for " + job.URL + " was cancelled before it reached BITS.");
+							continue;
+						}
 						bits = (IBackgroundCopyManager)new BackgroundCopyManager();
 
 						#region Get filename from URL
@@ -291,6 +296,7 @@ namespace org.fentetix.cmcf.bdtm {
 							foreach (BDTMFileRequest r in job.Requests) {
 								OnDownloadError(r, new BITSDownloadException("Failed to create BITS job on new BDTM request.", bitsJobState, bitsError));
 							}
+							clientsNotified = true;
 							#endregion
 
 						} catch (Exception bitsError) {
@@ -304,7 +310,9 @@ namespace org.fentetix.cmcf.bdtm {
 					#region Disconnect callbacks, if any...
 
 					foreach (BDTMFileRequest r in job.Requests) {
-						OnDownloadError(r, new BITSDownloadException("Failed to create BITS job on new BDTM request.", job.JobState));
+						if (!clientsNotified) {
+							OnDownloadError(r, new BITSDownloadException("Failed to create BITS job on new BDTM request.", job.JobState));
+						}
 					}
 					#endregion
 
@@ -747,10 +755,11 @@ namespace org.fentetix.cmcf.bdtm {
 			myLog.Debug("disconnect( " + reqID + " )");
 			BDTMFileRequest req = myJobTable.findRequest(reqID);
 			if (req != null) {
-				if (req.Client != null) {
+				BDTMClientCallback client = req.Client;
+				if (client != null) {
 					myLog.Debug("Disconnecting client callback for request " + reqID);
 					try {
-						req.Client.disconnect();
+						client.disconnect();
 					} catch (Exception e) {
 						myLog.Info("Link to client dead on disconnect:  Resetting client callback to null.");
 						myLog.Debug(e);
@@ -826,6 +835,13 @@ namespace org.fentetix.cmcf.bdtm {
 										} catch (Exception e) {
 											myLog.Error("Failed to get BITS job error.");
 											myLog.Debug(e);
+										} finally {
+											if (bits != null) {
+												System.Runtime.InteropServices.Marshal.ReleaseComObject(bits);
+											}
+											if (bitsJob != null) {
+												System.Runtime.InteropServices.Marshal.ReleaseComObject(bitsJob);
+											}
 										}
 										break;
 									default: break;							
@@ -900,6 +916,9 @@ namespace org.fentetix.cmcf.bdtm {
 									
 									throw new BITSDownloadException("Could not set BITS job priority.", bitsJobState, bitsError);
 								} catch (Exception bitsError) {
+									if (bitsError is BITSDownloadException) {
+										throw;
+									}
 									myLog.Warn("Failed to get BITS error information.");
 									myLog.Debug(bitsError);
 								}
@@ -1550,6 +1569,9 @@ namespace org.fentetix.cmcf.bdtm {
 
 		public void Dispose() {
 			stop();
+			myCleanupTimer.Dispose();
+			myTimestampSaverTimer.Dispose();
+			Thread.GetDomain().UnhandledException -= new UnhandledExceptionEventHandler(BDTM_UnhandledException);
 		}
 	}
 }

@@ -102,6 +102,10 @@ namespace org.fentetix.cmcf.bdtm
             }
             catch(Exception e)
             {
+                if(myChannel != null) myChannel.StopListening(null);
+
+                myChannel = null;
+
                 myLog.Error("BDTM could not get default port (port parameter = " + myDefaultPort + ")");
                 myLog.Debug(e);
                 return false;
