@@ -194,6 +194,9 @@ namespace org.fentetix.cmcf.bdtm
         {
             if(myConnected)
             {
+                // Cleared first:  when the service calls this over the channel, unregistering the channel ends the call.
+                myConnected = false;
+
                 // Unregister this instance from the .NET Remoting Services framework
                 RemotingServices.Disconnect(this);  
 
@@ -201,8 +204,6 @@ namespace org.fentetix.cmcf.bdtm
                 if(myChannel != null) ChannelServices.UnregisterChannel(myChannel);
                 
                 myChannel = null;
-
-                myConnected = false;
             }
         }
 

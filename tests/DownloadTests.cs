@@ -76,6 +76,7 @@ namespace org.fentetix.cmcf.bdtm.tests {
 				Assert.True(myBDTM.disconnect(reqID));
 				Assert.True(myBDTM.cancel(reqID));
 				Assert.DoesNotContain("cancelled", client.events());
+				client.disconnect();
 			} finally {
 				AppDomain.Unload(clientDomain);
 			}

@@ -153,11 +153,15 @@ namespace org.fentetix.cmcf.bdtm.tests {
 	/// </summary>
 	public class ClientProgram : MarshalByRefObject {
 		private Recorder myRecorder = new Recorder();
+		private BDTMClientCallback myCallback = new BDTMClientCallback();
 
 		public int follow(Guid reqID) {
-			BDTMClientCallback callback = new BDTMClientCallback();
-			Assert.True(callback.registerClient(myRecorder, reqID));
-			return callback.Port;
+			Assert.True(myCallback.registerClient(myRecorder, reqID));
+			return myCallback.Port;
+		}
+
+		public void disconnect() {
+			myCallback.disconnect();
 		}
 
 		public String[] events() {
