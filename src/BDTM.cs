@@ -27,11 +27,10 @@ namespace org.fentetix.cmcf.bdtm {
 		private const double MS_PER_DAY = SECONDS_PER_DAY * MS_PER_SECOND;
 		private const double MIN_INTERVAL_BETWEEN_TIMESTAMP_SAVES = 5 * SECONDS_PER_MINUTE * MS_PER_SECOND;	// 5 minutes
 		private readonly TimeSpan INACTIVITY_PERIOD_FOR_CULLING = TimeSpan.FromDays(30);	// 30 days
-		private const double DEFAULT_CLEANUP_INTERVAL = 24 * SECONDS_PER_MINUTE * MINUTES_PER_HOUR * MS_PER_SECOND; // 1 day
+		private const double DEFAULT_CLEANUP_INTERVAL = MS_PER_DAY; // 1 day
 		private const String DEFAULT_SAVEFILE = "bdtm_table.xml";
 		private const UInt32 DEFAULT_MIN_RETRY_DELAY = 60;	// 60 seconds
-		private const UInt32 DEFAULT_NO_PROGRESS_TIMEOUT = (UInt32)(20 * 24	// days
-															* SECONDS_PER_MINUTE * MINUTES_PER_HOUR); // 20 days
+		private const UInt32 DEFAULT_NO_PROGRESS_TIMEOUT = (UInt32)(20 * SECONDS_PER_DAY); // 20 days
 		private static readonly log4net.ILog myLog = log4net.LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
 		public static readonly int DEFAULT_BDTM_SERVICE_PORT = 17345;
