@@ -370,22 +370,22 @@ namespace org.fentetix.cmcf.bdtm {
 					#region Complete BITS job if not already completed
 					if (!job.Completed) {
 						IBackgroundCopyManager bits = null;
-						IBackgroundCopyJob kJob = null;
+						IBackgroundCopyJob bitsJob = null;
 						try {
 							bits = (IBackgroundCopyManager)new BackgroundCopyManager();
 
 							Guid bitsJobID = job.BITSJobID;
-							bits.GetJob(ref bitsJobID, out kJob);
-							 if (kJob != null) {
+							bits.GetJob(ref bitsJobID, out bitsJob);
+							 if (bitsJob != null) {
 								#region Assert job state is TRANSFERRED
 								// If job.complete is called on a job that isn't in the TRANSFERRED State, BITS will throw...
 								BG_JOB_STATE jobState;
-								kJob.GetState(out jobState);
+								bitsJob.GetState(out jobState);
 								if (jobState != BG_JOB_STATE.BG_JOB_STATE_TRANSFERRED) {
 									throw new FailedToCompleteException("Completion command failed on job still in progress.  Job state is " + jobState);
 								}
 								#endregion
-								kJob.Complete();
+								bitsJob.Complete();
 								myLog.Debug("Completed job " + reqID + " with BITS ID " + job.BITSJobID);
 							} else {
 								return false;
@@ -396,13 +396,13 @@ namespace org.fentetix.cmcf.bdtm {
 							myLog.Debug(ce);
 							#region Try to get COM information on error
 							
-							if (kJob != null) {
+							if (bitsJob != null) {
 								#region Get error/state
 								try {
 									IBackgroundCopyError bitsError;
-									kJob.GetError(out bitsError);
+									bitsJob.GetError(out bitsError);
 									BG_JOB_STATE bitsJobState;
-									kJob.GetState(out bitsJobState);
+									bitsJob.GetState(out bitsJobState);
 
 									throw new BITSDownloadException("Could not find BITS download job.", bitsJobState, bitsError);
 								} catch (Exception bitsError) {
@@ -422,8 +422,8 @@ namespace org.fentetix.cmcf.bdtm {
 							if (bits != null) {
 								System.Runtime.InteropServices.Marshal.ReleaseComObject(bits);
 							}
-							if (kJob != null) {
-								System.Runtime.InteropServices.Marshal.ReleaseComObject(kJob);
+							if (bitsJob != null) {
+								System.Runtime.InteropServices.Marshal.ReleaseComObject(bitsJob);
 							}
 						}
 					}
@@ -1413,9 +1413,9 @@ namespace org.fentetix.cmcf.bdtm {
 										#endregion
 										try {
 											bitsJob.Cancel();
-										} catch (Exception ceE) {
+										} catch (Exception cancelError) {
 											myLog.Info("Could not cancel BITS job for failed reconnect on table load.");
-											myLog.Debug(ceE);
+											myLog.Debug(cancelError);
 										}
 									}
 								} catch (Exception e) {
@@ -1427,9 +1427,9 @@ namespace org.fentetix.cmcf.bdtm {
 									if (bitsJob != null) {
 										try {
 											bitsJob.Cancel();
-										} catch (Exception ceE) {
+										} catch (Exception cancelError) {
 											myLog.Info("Could not cancel BITS job for failed reconnect on table load.");
-											myLog.Debug(ceE);
+											myLog.Debug(cancelError);
 										}
 									}
 								} finally {

@@ -144,15 +144,15 @@ namespace org.fentetix.cmcf.bdtm
             string[] urls = myChannel.GetUrlsForUri(objRef.URI);
             
             Match m = regex.Match(urls[0]);
-            string myPortStr = null;
+            string portStr = null;
 
             if (m.Success)
             {
                 // The first match is the full URL, and the second match is the part we want, 
                 // so port number string is at capture #1 of group #1
-                myPortStr = m.Groups[1].Captures[0].Value;
+                portStr = m.Groups[1].Captures[0].Value;
 
-                myPort = Int32.Parse(myPortStr);
+                myPort = Int32.Parse(portStr);
 
                 myConnected = true;
 
