@@ -251,10 +251,10 @@ namespace org.fentetix.cmcf.bdtm {
 							newJob.SetNoProgressTimeout(myNoProgressTimeout);
 							newJob.SetPriority(job.JobPriority);
 							newJob.SetNotifyInterface(this);
-							newJob.SetNotifyFlags((uint)(
+							newJob.SetNotifyFlags(
 								(uint)BackgroundCopy_NotifyFlags.BG_NOTIFY_JOB_ERROR | 
 								(uint)BackgroundCopy_NotifyFlags.BG_NOTIFY_JOB_MODIFICATION | 
-								(uint)BackgroundCopy_NotifyFlags.BG_NOTIFY_JOB_TRANSFERRED));
+								(uint)BackgroundCopy_NotifyFlags.BG_NOTIFY_JOB_TRANSFERRED);
 							
 							#region Set proxy overrides if need be
 							if (job.OverrideProxy == true) {
@@ -792,7 +792,7 @@ namespace org.fentetix.cmcf.bdtm {
 								r.setCallback(cb);
 								myLog.Debug("Configured callback object for request " + reqID + " on port " + port);
 								DateTime end = DateTime.Now;
-								myLog.Debug("setNotifyPort:  remoting object registration took " + ((TimeSpan)(end - start)).TotalMilliseconds + " ms.");
+								myLog.Debug("setNotifyPort:  remoting object registration took " + (end - start).TotalMilliseconds + " ms.");
 							} catch (Exception e) {
 								myLog.Debug("Cannot communicate with client object on port " + port);
 								myLog.Debug(e.GetType().Name + ": " + e.Message);
@@ -953,8 +953,7 @@ namespace org.fentetix.cmcf.bdtm {
 		#region resetBDTM
 		public void resetBDTM() {
 			myLog.Debug("resetBDTM()");
-			IBackgroundCopyManager bits = null;
-			bits = (IBackgroundCopyManager)new BackgroundCopyManager();
+			IBackgroundCopyManager bits = (IBackgroundCopyManager)new BackgroundCopyManager();
 
 			lock (myJobTable) {
 				try {
@@ -1384,10 +1383,10 @@ namespace org.fentetix.cmcf.bdtm {
 										bits.GetJob(ref bitsJobID, out bitsJob);
 										myLog.Debug("Loaded uncompleted job for " + job.URL + ", BITS ID: " + job.BITSJobID);
 										bitsJob.SetNotifyInterface(this);
-										bitsJob.SetNotifyFlags((	uint)
-											(	(uint)BackgroundCopy_NotifyFlags.BG_NOTIFY_JOB_ERROR | 
-												(uint)BackgroundCopy_NotifyFlags.BG_NOTIFY_JOB_MODIFICATION | 
-												(uint)BackgroundCopy_NotifyFlags.BG_NOTIFY_JOB_TRANSFERRED));
+										bitsJob.SetNotifyFlags(
+											(uint)BackgroundCopy_NotifyFlags.BG_NOTIFY_JOB_ERROR | 
+											(uint)BackgroundCopy_NotifyFlags.BG_NOTIFY_JOB_MODIFICATION | 
+											(uint)BackgroundCopy_NotifyFlags.BG_NOTIFY_JOB_TRANSFERRED);
 										bitsJob.Resume();
 									} else {
 										myLog.Debug("Found job for " + job.URL  + " with no BITS ID while reconnecting jobs.");
